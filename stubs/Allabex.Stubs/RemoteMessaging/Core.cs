@@ -65,18 +65,12 @@ namespace Allabex.RemoteMessaging
 	}
 
 	/// <summary>
-	/// Ошибка HTTP: текст содержит статус и тело ответа.
+	/// Ошибка HTTP: текст содержит статус ответа и описание ошибки.
 	/// </summary>
 	public class HttpException : Exception
 	{
-		public HttpException(WebException error) : base(Describe(error), error) { }
-
-		private static string Describe(WebException error)
-		{
-			if (!(error.Response is HttpWebResponse response)) return error.Message;
-			using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
-				return $"{(int)response.StatusCode} {response.StatusDescription}: {reader.ReadToEnd()}";
-		}
+		public HttpException(WebException error)
+			: base(error.Response is HttpWebResponse response ? $"{(int)response.StatusCode} {response.StatusDescription}: {error.Message}" : error.Message, error) { }
 	}
 
 	public static class ExceptionExtensions

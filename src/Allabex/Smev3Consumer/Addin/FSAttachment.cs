@@ -1,6 +1,6 @@
 using System.Xml;
 
-namespace Smev3Consumer.Addin
+namespace Allabex.Smev3Consumer.Addin
 {
 	/// <summary>
 	/// Содержит правильные возможные реквизиты MTOM-вложения файлового сервиса 

@@ -1,4 +1,3 @@
-using BytesRoad.Net.Ftp;
 using Ionic.Zip;
 using Allabex.Core.Smev;
 using Allabex.Core.Smev.Utils;

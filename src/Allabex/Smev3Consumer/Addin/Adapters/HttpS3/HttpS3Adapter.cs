@@ -81,7 +81,7 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
             try
             {
                 // dataToSend takes priority over filePath when both are given.
-                using (var stream = dataToSend == null ? FileAdapter.ReadFile(filePath) : new MemoryStream(dataToSend))
+                using (var stream = dataToSend == null ? (Stream)FileAdapter.ReadFile(filePath) : new MemoryStream(dataToSend))
                 using (var ms = new MemoryStream())
                 {
                     // The content is copied once so the hash and the signature are computed over
