@@ -1,0 +1,1 @@
+<%@ Application Inherits="Allabex.Smev3Consumer.Addin.WebApplication" Language="C#" %>
