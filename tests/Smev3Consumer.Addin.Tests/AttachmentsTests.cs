@@ -190,5 +190,31 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 			}
 			finally { Host.Close(channel); }
 		}
+
+		[Theory]
+		[InlineData("FileSystem", "No")]
+		[InlineData("UploadService", "Yes")]
+		public void UnpackedEntriesAreStoredOneByOneThoseOfTheIgnoreMaskInDatabase(string storage, string savePack)
+		{
+			var channel = Host.Start("urn:test:unpack", "Request", ("SMEV3CONS.CONTENT.STORAGE_TYPE", storage), ("SMEV3CONS.CONTENT.STORAGE_DIR", TempDir()),
+				("SMEV3CONS.CONTENT.UNPACK.ENABLED", "Yes"), ("SMEV3CONS.CONTENT.SAVE_PACK.ENABLED", savePack), ("SMEV3CONS.CONTENT.STORAGE_TYPE.IGNORE_MASK", @"\.xml$"));
+			try
+			{
+				byte[] text = Unique("entry"), xml = Encoding.UTF8.GetBytes("<x/>");
+				var answer = SendAndWait(channel, "urn:test:unpack",
+					("{REF_ATTACHMENT}_a.txt", TempFile("a.txt", text)),
+					("{REF_ATTACHMENT_BASE64}_b.xml", Convert.ToBase64String(xml)),
+					("{PACK_NAME}", "pack.zip"));
+
+				var expected = new[] { "a.txt.url", "b.xml", "response.xml" }.Concat(savePack == "Yes" ? new[] { "pack.zip.url" } : new string[0]);
+				Assert.Equal(expected.OrderBy(n => n), answer.Contents.Select(c => c.Name).OrderBy(n => n));
+				Assert.Equal(text, Linked(channel, answer, "a.txt.url"));
+				Assert.Equal(xml, Stored(channel, answer, "b.xml"));
+				if (savePack == "Yes")
+					using (var zip = ZipFile.Read(new MemoryStream(Linked(channel, answer, "pack.zip.url"))))
+						Assert.Equal(text, Entry(zip, "a.txt"));
+			}
+			finally { Host.Close(channel); }
+		}
 	}
 }

@@ -1760,8 +1760,9 @@ namespace Allabex.Smev3Consumer.Addin
 			using (var ms = new MemoryStream(contentData))
 			{
 				// вложение сообщения
-				if ((settings.AttachmentUnpackEnabled == false || settings.AttachmentSaveZipEnabled == true) || !(isZip = ZipFile.IsZipFile(ms, false)))
+				if (settings.AttachmentUnpackEnabled == false || !(isZip = ZipFile.IsZipFile(ms, false)) || settings.AttachmentSaveZipEnabled == true)
 				{
+					ms.Position = 0;
 					using (MessageContent mc = new MessageContent(messageLink))
 					{
 						bool ignoreMaskStorage = (settings.ContentStorageType == StorageType.Database || CheckIgnoreMask(fileName, settings.ContentStorageTypeIgnoreMask));
