@@ -29,7 +29,10 @@ namespace Allabex.RemoteMessaging
 		public bool IsCancellationRequested => source.IsCancellationRequested;
 		public event EventHandler Cancelled;
 
-		public void ThrowIfCancellationRequested() => source.Token.ThrowIfCancellationRequested();
+		public void ThrowIfCancellationRequested()
+		{
+			if (source.IsCancellationRequested) throw new OperationCanceledException();
+		}
 
 		public void Cancel()
 		{
