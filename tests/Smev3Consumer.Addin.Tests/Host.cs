@@ -2,12 +2,14 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading;
 using System.Xml.Linq;
 using Allabex.RemoteMessaging;
 using Allabex.RemoteMessaging.Services;
 using Allabex.RemoteMessaging.Services.Channels;
 using Xunit;
+using DAO = Allabex.RemoteMessaging.DAO;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -29,20 +31,29 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 			return values;
 		}
 
-		public static ServiceChannel Create(params (string Key, string Value)[] overrides)
+		/// <summary>
+		/// A channel as the host creates it, before any call to it.
+		/// </summary>
+		public static ServiceChannel New(params (string Key, string Value)[] overrides)
 		{
 			var service = new MessageService(Path.Combine(Path.GetTempPath(), "rms-tests"), null);
-			var channel = (ServiceChannel)ChannelHostBase.CreateRuntime(typeof(ServiceChannel).Assembly, Settings(overrides), service);
+			return (ServiceChannel)ChannelHostBase.CreateRuntime(typeof(ServiceChannel).Assembly, Settings(overrides), service);
+		}
+
+		public static ServiceChannel Create(params (string Key, string Value)[] overrides)
+		{
+			var channel = New(overrides);
 			channel.Repair();
 			return channel;
 		}
 
 		/// <summary>
-		/// A channel opened and running, polling only for answers to requests whose content root is ns|root.
+		/// A channel opened and running, polling only for answers to requests whose content root is ns|root
+		/// (overrides may name another selector).
 		/// </summary>
 		public static ServiceChannel Start(string ns, string root, params (string Key, string Value)[] overrides)
 		{
-			var channel = Create(overrides.Concat(new[] { ("SMEV3CONS.SCAN.THREADS.SELECTOR", $"{ns}|{root}"), ("SMEV3CONS.SCAN.INTERVAL", "00:00:01") }).ToArray());
+			var channel = Create(new[] { ("SMEV3CONS.SCAN.THREADS.SELECTOR", $"{ns}|{root}"), ("SMEV3CONS.SCAN.INTERVAL", "00:00:01") }.Concat(overrides).ToArray());
 			channel.Open();
 			channel.Run();
 			return channel;
@@ -77,15 +88,23 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 		/// </summary>
 		public static Message WaitCorrelated(ServiceChannel channel, int link, string name, string status = "DELIVERED", int seconds = 30)
 		{
+			return Wait(channel, m => m.CorrLINK == link && m.Name == name && m.Status.Value == status, $"{name} ({status}) for message {link}", seconds);
+		}
+
+		/// <summary>
+		/// Waits for a stored message that matches (the last one if several do).
+		/// </summary>
+		public static Message Wait(ServiceChannel channel, Expression<Func<DAO.Message, bool>> match, string what, int seconds = 30)
+		{
 			for (var until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(500))
 			{
 				using (var query = channel.MessageDataAdapter.OpenQuery(null))
 				{
-					var found = query.OpenQuery<Allabex.RemoteMessaging.DAO.Message>().Where(m => m.CorrLINK == link && m.Name == name && m.Status.Value == status).Select(m => m.LINK).ToList();
+					var found = query.OpenQuery<DAO.Message>().Where(match).OrderBy(m => m.LINK).Select(m => m.LINK).ToList();
 					if (found.Count > 0) return channel.GetMessage(found.Last());
 				}
 			}
-			throw new TimeoutException($"No {name} ({status}) for message {link} within {seconds} s.");
+			throw new TimeoutException($"No {what} within {seconds} s.");
 		}
 
 		public static void Close(ServiceChannel channel)
