@@ -1,6 +1,7 @@
 // Stand-in for Allabex.WinCrypto's client of the signing service: does the signing locally with the certificate
 // from LocalMachine/My (WinCryptoSignerData, SoapHeaderUtils) instead of calling a server.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
@@ -29,6 +30,11 @@ namespace Allabex.WinCrypto
 		public string Url { get; }
 
 		/// <summary>
+		/// Обращения к сервису ("операция адрес"), как их записал бы сам сервис.
+		/// </summary>
+		public static ConcurrentQueue<string> Calls { get; } = new ConcurrentQueue<string>();
+
+		/// <summary>
 		/// Состояние подключения.
 		/// </summary>
 		public CommunicationState State { get; private set; } = CommunicationState.Created;
@@ -54,6 +60,7 @@ namespace Allabex.WinCrypto
 		/// <returns>Подписанное SOAP-сообщение.</returns>
 		public string SignSmevMessage(string certNumber, string soapXml, bool useCache, string cryptoLib, string smevName)
 		{
+			Calls.Enqueue($"{nameof(SignSmevMessage)} {Url}");
 			var cert = new SmevCertificate { Autor = "http://smev.gosuslugi.ru/actors/smev", Certificate = FindCertificate(certNumber) };
 			var doc = new XmlDocument();
 			doc.LoadXml(soapXml);
@@ -77,6 +84,7 @@ namespace Allabex.WinCrypto
 		/// <returns>Подпись CMS в Base64 (байты текста).</returns>
 		public byte[] SignMessage(string certNumber, byte[] data, bool useCache, bool useTsp, bool useCades, bool isAttachHash)
 		{
+			Calls.Enqueue($"{nameof(SignMessage)} {Url}");
 			if (useTsp || useCades) throw new NotSupportedException("Штамп времени и подпись CAdES не поддерживаются.");
 
 			var signer = new WinCryptoSignerData(new WinCryptoArgs
@@ -104,6 +112,7 @@ namespace Allabex.WinCrypto
 		/// <returns>Хэш в Base64 (байты текста).</returns>
 		public byte[] GetHash(string certNumber, byte[] data, bool useCache)
 		{
+			Calls.Enqueue($"{nameof(GetHash)} {Url}");
 			return Hash(new WinCryptoSignerData(new WinCryptoArgs { Certificate = FindCertificate(certNumber), StoreLocation = StoreLocation.LocalMachine }), data);
 		}
 
