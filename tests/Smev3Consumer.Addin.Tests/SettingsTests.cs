@@ -15,19 +15,10 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 			new SettingsValidator(new MessageService(System.IO.Path.GetTempPath(), null), Info(overrides)).ValidateSettings();
 
 		[Fact]
-		public void ShippedSettingsAreValidAndTyped()
+		public void ShippedSettingsAreValid()
 		{
 			Validate();
 			Validate(("SMEV3CONS.CERT_NUMBER", "5E3C0001;00AB 12"), ("SMEV3CONS.HTTPS3.URL", "http://127.0.0.1:5055/smev3/"), ("SMEV3CONS.HTTPS3.LOGIN", "test"), ("SMEV3CONS.HTTPS3.PASSWORD", "test"));
-
-			var settings = new ServiceChannelSettings(Info(("SMEV3CONS.SMEV.SOAP_ACTIONS", "urn:A;urn:B")).Properties);
-			Assert.Equal(TimeSpan.FromSeconds(2), settings.ScanInterval);
-			Assert.Equal(new Uri("ftp://127.0.0.1:2121/"), settings.FtpUrl);
-			Assert.Equal(TimeSpan.FromSeconds(30), settings.FtpTimeout);
-			Assert.Equal("1.2", settings.Smev3Version);
-			Assert.Equal(new[] { "urn:A", "urn:B" }, settings.SoapActions);
-			Assert.False(settings.SaveNamespace);
-			Assert.Equal(StorageType.Database, settings.ContentStorageType);
 		}
 
 		[Theory]

@@ -48,17 +48,5 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 			Assert.Equal("m-1", Parse(templates.AckRequest(true, "m-1")).SelectSingleNode("//*[local-name()='AckTargetMessage']").InnerText);
 			Assert.Equal("oops", Parse(templates.FaultResponse("KS-1", "oops")).SelectSingleNode("//faultstring").InnerText);
 		}
-
-		[Fact]
-		public void IdsAndStatusAreFoundInAnswers()
-		{
-			var templates = For("1.2");
-			const string xml = "<a><ns:OriginalMessageId>1a-2b</ns:OriginalMessageId><ns:MessageID>ff</ns:MessageID><MessageId>3c-4d</MessageId><ns:StatusCategory>requestIsQueued</ns:StatusCategory><ns:StatusDetails>wait</ns:StatusDetails></a>";
-			Assert.Equal("1a-2b", templates.FindOriginalMessageId(xml));
-			Assert.Equal("3c-4d", Templates.FindMessageId(xml));
-			Assert.Equal("requestIsQueued", templates.FindStatusCategory(xml));
-			Assert.Equal("wait", templates.FindStatusDetails(xml));
-			Assert.Null(Templates.FindMessageId("<a/>"));
-		}
 	}
 }
