@@ -23,6 +23,7 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 				var resp = Host.Send(channel, msg);
 
 				Assert.Equal("SendRequestResponse", resp.Name);
+				Assert.Equal(1, Guid.Parse(resp.Subject).ToByteArray()[7] >> 4); // a time-based (version 1) MessageID
 				Assert.Equal("COMPLETED", resp.Status.Value);
 				Assert.Contains("SendRequestResponse", Host.Content(channel, resp, "response.xml"));
 				Assert.Contains(resp.Properties, p => p.Name == "HttpHeader.Content-Type");
