@@ -2,6 +2,8 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Xml.Linq;
@@ -105,6 +107,18 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 				}
 			}
 			throw new TimeoutException($"No {what} within {seconds} s.");
+		}
+
+		/// <summary>
+		/// A port on 127.0.0.1 that nothing listens on now.
+		/// </summary>
+		public static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
 		}
 
 		public static void Close(ServiceChannel channel)

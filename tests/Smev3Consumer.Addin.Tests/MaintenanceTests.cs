@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Allabex.RemoteMessaging;
 using NHibernate;
 using Npgsql;
@@ -22,15 +20,6 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 				connection.Open();
 				command.ExecuteNonQuery();
 			}
-		}
-
-		private static int ClosedPort()
-		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
 		}
 
 		[Fact]
@@ -74,7 +63,7 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 		[InlineData("MSGBOX.CONNECTION", "Server=127.0.0.1;Port={0};Database=smev3;User Id=postgres;Password=postgres", "Npgsql")]
 		public void DownGatewayOrDatabaseTakesTheChannelOfflineWithTheRealError(string key, string value, string errorText)
 		{
-			int port = ClosedPort();
+			int port = Host.FreePort();
 			var channel = Host.New((key, string.Format(value, port)));
 			try
 			{

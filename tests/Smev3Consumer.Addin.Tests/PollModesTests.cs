@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -144,10 +143,7 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 
 			public GatewayProxy()
 			{
-				var free = new TcpListener(IPAddress.Loopback, 0);
-				free.Start();
-				int port = ((IPEndPoint)free.LocalEndpoint).Port;
-				free.Stop();
+				int port = Host.FreePort();
 				listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 				listener.Start();
 				Url = $"http://127.0.0.1:{port}{new Uri(Host.Settings()["RealAddress"]).AbsolutePath}";

@@ -118,7 +118,7 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 			/// </summary>
 			public string[] Route(string sid, string page)
 			{
-				ServiceRouterBase<ChannelRuntimeBase>.SID = sid;
+				ServiceRouterBase.SID = sid;
 				var routes = new RouteCollection();
 				new Application().Register(routes);
 				var data = routes.GetRouteData(new HttpContextWrapper(new HttpContext(new SimpleWorkerRequest(page, "", TextWriter.Null))));

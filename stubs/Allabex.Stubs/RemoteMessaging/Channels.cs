@@ -116,11 +116,8 @@ namespace Allabex.RemoteMessaging.Services.Channels
 
 		protected ChannelSettingsBase(string prefix, IEnumerable<ChannelProperty> properties)
 		{
-			Prefix = prefix;
 			this.properties = properties.ToList();
 		}
-
-		public string Prefix { get; }
 
 		protected string PropertyValue(string name) => properties.LastOrDefault(p => p.Name == name)?.Value;
 	}
@@ -221,7 +218,6 @@ namespace Allabex.RemoteMessaging.Services.Channels
 		public Database Database { get; }
 		public MessageDataAdapter MessageDataAdapter { get; }
 		public bool IsOpened { get; protected set; }
-		public bool IsRunning { get; private set; }
 		protected IChannelRuntime THIS => this;
 
 		private string PropertyValue(string name) => Info.Properties.LastOrDefault(p => p.Name == name)?.Value;
@@ -256,7 +252,6 @@ namespace Allabex.RemoteMessaging.Services.Channels
 
 		public virtual void Run()
 		{
-			IsRunning = true;
 			Log.Write("INFO", VirtAddress, "Канал запущен.");
 		}
 
@@ -264,14 +259,12 @@ namespace Allabex.RemoteMessaging.Services.Channels
 		{
 			OnStopping();
 			CancelTokens(CancelToken.CancelEvent.QueueScanCancel);
-			IsRunning = false;
 		}
 
 		void IChannelRuntime.Close()
 		{
 			OnClosing();
 			CancelTokens(CancelToken.CancelEvent.QueueScanCancel | CancelToken.CancelEvent.PingCancel);
-			IsRunning = false;
 			IsOpened = false;
 		}
 

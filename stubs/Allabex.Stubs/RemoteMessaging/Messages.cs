@@ -22,8 +22,6 @@ namespace Allabex.RemoteMessaging
 		public string Info { get; private set; }
 
 		public bool IsDraft => Value == "DRAFT";
-		public bool IsReceiving => Value == "RECEIVING";
-		public bool IsWaiting => Value == "WAITING";
 		public bool IsDelivered => Value == "DELIVERED";
 		public bool IsCompleted => Value == "COMPLETED";
 		public bool IsError => Value == "ERROR";

@@ -32,7 +32,7 @@ namespace Allabex.RemoteMessaging.Services.Web
 
 			var service = new MessageService(Path.Combine(Path.GetTempPath(), "rms-" + values["SID"]), values["WebProxy"]);
 			Channel = (ChannelRuntimeBase)ChannelHostBase.CreateRuntime(type.Assembly, values, service);
-			ServiceRouterBase<ChannelRuntimeBase>.SID = values["SID"];
+			ServiceRouterBase.SID = values["SID"];
 			try
 			{
 				Channel.Database.CreateOrUpdateSchema();
@@ -58,17 +58,18 @@ namespace Allabex.RemoteMessaging.Services.Web
 	}
 
 	/// <summary>
+	/// Адрес канала в маршрутах, общий для всех обработчиков.
+	/// </summary>
+	public abstract class ServiceRouterBase
+	{
+		public static string SID { get; set; }
+	}
+
+	/// <summary>
 	/// Обработчик запросов канала.
 	/// </summary>
-	public abstract class ServiceRouterBase<T> : IHttpHandler where T : ChannelRuntimeBase
+	public abstract class ServiceRouterBase<T> : ServiceRouterBase, IHttpHandler where T : ChannelRuntimeBase
 	{
-		public static string SID
-		{
-			get { return ServiceRouterBase<ChannelRuntimeBase>.sid; }
-			set { ServiceRouterBase<ChannelRuntimeBase>.sid = value; }
-		}
-		private static string sid;
-
 		public bool IsReusable => false;
 
 		public void ProcessRequest(HttpContext context) => RouteRequest(context);
