@@ -36,13 +36,13 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 		}
 
 		[Fact]
-		public void RouterAnswersAnErrorWith500AndItsText()
+		public void RouterAnswersAnErrorWith500AndItsMessageOnly()
 		{
 			using (var web = new WebRoot(ShippedWebConfig()))
 			{
 				var (status, body) = web.Domain.Process("http://localhost/service.ashx/SID0001");
 				Assert.Equal(500, status);
-				Assert.StartsWith(typeof(NullReferenceException).FullName, body);
+				Assert.Matches(@"^Object reference not set to an instance of an object\.?$", body);
 			}
 		}
 

@@ -30,8 +30,8 @@ namespace Allabex.Smev3Consumer.Addin
 			routes.MapRoute(ServiceController.ControllerName, (@"service.ashx/SID{#}").Replace("SID{#}", SID).TrimEnd('/')+"/{Action}/{Id}", new { controller=ServiceController.ControllerName, action=ServiceController.DefaultActionName, Id=UrlParameter.Optional }, new string[] { typeof(ServiceController).Namespace });
 		}
 		/// <summary>
-		/// Every request goes to a fresh ServiceController. Any exception is logged and returned as
-		/// a 500 whose body is the full exception text.
+		/// Every request goes to a fresh ServiceController. Any exception is logged in full and
+		/// returned as a 500 whose body is its message alone.
 		/// </summary>
 		protected override void RouteRequest(HttpContext httpContext)
 		{
@@ -46,7 +46,7 @@ namespace Allabex.Smev3Consumer.Addin
 			{
 				LogError(error);
 
-				string message = error.ToString();
+				string message = error.Message;
 				FinishRequest(httpContext, new HttpStatusResult(HttpStatusCode.InternalServerError, message));
 			}
 		}
