@@ -33,11 +33,13 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 				var uploaded = adapter.UploadFile("ignored.txt", "doc.txt", data);
 				Assert.Equal($"{uploaded.S3Dir}/doc.txt", uploaded.S3FilePath);
 				Assert.Equal(channel.GetHash(data), uploaded.FileHash);
-				Assert.Contains(adapter.ListFiles().S3Objects, o => o.Key == uploaded.S3FilePath);
+				// A new adapter lists and deletes before any upload or download of its own.
+				var fresh = new HttpS3Adapter(channel.MessageService, channel);
+				Assert.Contains(fresh.ListFiles().S3Objects, o => o.Key == uploaded.S3FilePath);
 
 				Assert.Equal(data, adapter.DownloadFile("test", "test", "doc.txt", uploaded.S3FilePath).FileContent);
 
-				adapter.DeleteFiles(new[] { uploaded.S3FilePath });
+				new HttpS3Adapter(channel.MessageService, channel).DeleteFiles(new[] { uploaded.S3FilePath });
 				Assert.DoesNotContain(adapter.ListFiles().S3Objects, o => o.Key == uploaded.S3FilePath);
 			}
 			finally { Host.Close(channel); }

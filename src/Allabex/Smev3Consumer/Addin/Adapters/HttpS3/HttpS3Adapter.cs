@@ -16,8 +16,8 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
     public class HttpS3Adapter : IHttpS3Adapter, IDisposable
     {
         /// <summary>
-        /// Assigned only by UploadFile and DownloadFile, so ListFiles and DeleteFiles need one of
-        /// those to have run first.
+        /// Assigned by UploadFile and DownloadFile; ListFiles and DeleteFiles build one with the
+        /// channel's credentials when neither has run yet.
         /// </summary>
         private IHttpS3Client _httpS3Client;
         private readonly ILogger _logger;
@@ -117,11 +117,8 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
 
                     // Универсальная проверка: убеждаемся, что файл существует на S3
                     var listResult = _httpS3Client.ListFiles();
-                    // Matches by file name only, so any object with the same name in another
-                    // folder also passes the check.
                     var foundObj = listResult.S3Objects.FirstOrDefault(s3o =>
-                        s3o.Key.Equals(fileName, StringComparison.OrdinalIgnoreCase)
-                        || s3o.Key.EndsWith("/" + fileName, StringComparison.OrdinalIgnoreCase));
+                        s3o.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
 
                     if (foundObj == null)
                     {
@@ -227,17 +224,19 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
                 }
                 else
                 {
-                    throw new AmazonS3Exception($"Ошибка при скачивании файла {key}, статус: {downloadResponse.HttpStatusCode}");
+                    throw new AmazonS3Exception($"Ошибка при скачивании файла {key}, статус: {downloadResponse.HttpStatusCode}") { StatusCode = downloadResponse.HttpStatusCode };
                 }
             }
             return response;
         }
 
+        private IHttpS3Client Client => _httpS3Client ?? (_httpS3Client = new HttpS3Client(new HttpS3Config { ServiceURL = this.Url, Login = this.Login, Password = this.Password }));
+
         public ListFilesResponse ListFiles()
         {
             try
             {
-                var response = _httpS3Client.ListFiles();
+                var response = Client.ListFiles();
                 return response;
             }
             catch (AmazonS3Exception ex)
@@ -254,7 +253,7 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
         {
             try
             {
-                var response = _httpS3Client.DeleteFiles(fileKeys);
+                var response = Client.DeleteFiles(fileKeys);
                 return response;
             }
             catch (AmazonS3Exception ex)
