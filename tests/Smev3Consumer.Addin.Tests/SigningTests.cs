@@ -18,7 +18,7 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 		[Fact]
 		public void SigningServiceSignsTheEnvelopesAndHashesAndSignsTheAttachments()
 		{
-			var channel = Host.Start("urn:test:crypto", "Request", ("SMEV3CONS.CRYPTO_SERVICE.ENABLED", "Yes"), ("SMEV3CONS.CRYPTO_SERVICE.URL", "net.tcp://127.0.0.1:7502"));
+			var channel = Host.Start("urn:test:crypto", "Request", ("SMEV3CONS.CRYPTO_SERVICE.ENABLED", "Yes"), ("SMEV3CONS.CRYPTO_SERVICE.URL", "net.tcp://127.0.0.1:7502"), ("SMEV3CONS.CERT_NUMBER", "5E3C0001;0BAD"));
 			try
 			{
 				while (WcfCryptoServiceClient.Calls.TryDequeue(out _)) { }
@@ -29,7 +29,7 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 
 				var calls = WcfCryptoServiceClient.Calls.ToArray();
 				Assert.Equal(new[] { "GetHash", "SignMessage", "SignSmevMessage" }, calls.Select(c => c.Split(' ')[0]).Distinct().OrderBy(c => c));
-				Assert.All(calls, c => Assert.EndsWith(" net.tcp://127.0.0.1:7502", c));
+				Assert.All(calls, c => Assert.EndsWith(" 5E3C0001 net.tcp://127.0.0.1:7502", c));
 
 				var request = new XmlDocument();
 				request.LoadXml(Host.Content(channel, channel.GetMessage(msg.LINK), "request.xml"));
@@ -39,6 +39,10 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 				var cms = new SignedCms(new ContentInfo(data), true);
 				cms.Decode(Convert.FromBase64String(request.SelectSingleNode("//*[local-name()='RefAttachmentHeader']/*[local-name()='SignaturePKCS7']").InnerText));
 				cms.CheckSignature(true);
+
+				// The service is asked for the certificate the message names (one it does not hold here).
+				var named = Host.NewMessage(channel, "<r:Request xmlns:r=\"urn:test:crypto\"/>", ("{SMEV3CONS.CERT_NUMBER}", "0BAD"));
+				Assert.Contains("0BAD", Assert.Throws<InvalidOperationException>(() => Host.Send(channel, named)).Message);
 			}
 			finally { Host.Close(channel); }
 		}

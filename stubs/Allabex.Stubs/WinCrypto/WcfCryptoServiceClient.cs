@@ -30,7 +30,7 @@ namespace Allabex.WinCrypto
 		public string Url { get; }
 
 		/// <summary>
-		/// Обращения к сервису ("операция адрес"), как их записал бы сам сервис.
+		/// Обращения к сервису ("операция номер_сертификата адрес"), как их записал бы сам сервис.
 		/// </summary>
 		public static ConcurrentQueue<string> Calls { get; } = new ConcurrentQueue<string>();
 
@@ -60,7 +60,7 @@ namespace Allabex.WinCrypto
 		/// <returns>Подписанное SOAP-сообщение.</returns>
 		public string SignSmevMessage(string certNumber, string soapXml, bool useCache, string cryptoLib, string smevName)
 		{
-			Calls.Enqueue($"{nameof(SignSmevMessage)} {Url}");
+			Calls.Enqueue($"{nameof(SignSmevMessage)} {certNumber} {Url}");
 			var cert = new SmevCertificate { Autor = "http://smev.gosuslugi.ru/actors/smev", Certificate = FindCertificate(certNumber) };
 			var doc = new XmlDocument();
 			doc.LoadXml(soapXml);
@@ -84,7 +84,7 @@ namespace Allabex.WinCrypto
 		/// <returns>Подпись CMS в Base64 (байты текста).</returns>
 		public byte[] SignMessage(string certNumber, byte[] data, bool useCache, bool useTsp, bool useCades, bool isAttachHash)
 		{
-			Calls.Enqueue($"{nameof(SignMessage)} {Url}");
+			Calls.Enqueue($"{nameof(SignMessage)} {certNumber} {Url}");
 			if (useTsp || useCades) throw new NotSupportedException("Штамп времени и подпись CAdES не поддерживаются.");
 
 			var signer = new WinCryptoSignerData(new WinCryptoArgs
@@ -112,7 +112,7 @@ namespace Allabex.WinCrypto
 		/// <returns>Хэш в Base64 (байты текста).</returns>
 		public byte[] GetHash(string certNumber, byte[] data, bool useCache)
 		{
-			Calls.Enqueue($"{nameof(GetHash)} {Url}");
+			Calls.Enqueue($"{nameof(GetHash)} {certNumber} {Url}");
 			return Hash(new WinCryptoSignerData(new WinCryptoArgs { Certificate = FindCertificate(certNumber), StoreLocation = StoreLocation.LocalMachine }), data);
 		}
 

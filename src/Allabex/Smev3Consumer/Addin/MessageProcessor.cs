@@ -912,14 +912,16 @@ namespace Allabex.Smev3Consumer.Addin
         /// <summary>
         /// Получает номер сертификата для подписи SOAP запросов и ответов к сообщениям, настроенный в канале.
         /// </summary>
-        /// <returns>Серийный номер сертификата.</returns>
+        /// <param name="certificateProp">Серийный номер сертификата ЭЦП, указанный в сообщении.</param>
+        /// <returns>Серийный номер сертификата: указанный в сообщении или первый из настроенных в канале.</returns>
 		/// <exception cref="SettingsException"></exception>
-        private string GetCertNumber()
+        private string GetCertNumber(string certificateProp = null)
 		{
 			string certNumber = Channel.Settings.CertNumber;
 			if (string.IsNullOrWhiteSpace(certNumber)) throw new SettingsException("В настройках канала не указан серийный номер сертификата ЭЦП.", "SMEV.CERT_NUMBER");
+			if (certificateProp != null && !certNumber.Split(';').Contains(certificateProp)) throw new ChannelSettingsException($"Указанный сертификат {certificateProp} не найден в настройках канала", "SMEV3CONS.CERT_NUMBER");
 
-			return certNumber;
+			return certificateProp ?? certNumber.Split(';')[0];
 		}
 
 		//parsing validating and signing
@@ -955,7 +957,7 @@ namespace Allabex.Smev3Consumer.Addin
                 cryptoClient.Open();
                 try
                 {
-                    return cryptoClient.SignSmevMessage(Channel.Settings.CertNumber, soapMessage, false, "WINCRYPTO", "СМЭВ3");
+                    return cryptoClient.SignSmevMessage(GetCertNumber(certificateProp), soapMessage, false, "WINCRYPTO", "СМЭВ3");
                 }
                 catch (Exception ex)
                 {
@@ -1021,7 +1023,7 @@ namespace Allabex.Smev3Consumer.Addin
 				cryptoClient.Open();
 				try
 				{
-					return cryptoClient.SignMessage(Channel.Settings.CertNumber, data, false, false, false, isAttachHash);
+					return cryptoClient.SignMessage(GetCertNumber(certificateProp), data, false, false, false, isAttachHash);
 				}
 				catch (Exception ex)
 				{
@@ -1088,7 +1090,7 @@ namespace Allabex.Smev3Consumer.Addin
 				cryptoClient.Open();
 				try
 				{
-					return cryptoClient.GetHash(Channel.Settings.CertNumber, data, false);
+					return cryptoClient.GetHash(GetCertNumber(), data, false);
 				}
 				catch (Exception ex)
 				{
@@ -1146,7 +1148,7 @@ namespace Allabex.Smev3Consumer.Addin
                 store.Close();
 
                 if (findBySerial.Count == 0) throw new InvalidOperationException($"Указанный сертификат {certNumber} найден в настройках, но в хранилище {StoreName.My}/{StoreLocation.LocalMachine} не найден.");
-                return _certificate = findBySerial[0];
+                return findBySerial[0];
             }
 
             if (_certificate != null) return _certificate;
