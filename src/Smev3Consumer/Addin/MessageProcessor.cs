@@ -1879,7 +1879,7 @@ namespace Smev3Consumer.Addin
         #endregion
 
         /// <summary>
-        /// Records the current thread id so that the finalizer can free per-thread signer objects.
+        /// Records the current thread id so that Dispose can free per-thread signer objects.
         /// The stored bool is never changed.
         /// </summary>
         private void AddSigner(int qNum)
@@ -1906,6 +1906,15 @@ namespace Smev3Consumer.Addin
 			if (disposed) return;
 			try
 			{
+				foreach (var item in _threadSigners0)
+				{
+					ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(item.Key, 0);
+				}
+				foreach (var item in _threadSigners1)
+				{
+					ThreadedObject<WinCryptoSignerData, int>.FreeObjectIfNeed(item.Key, 1);
+				}
+
 				if (disposing)
 				{
 					// Timers are stopped before they are disposed, so no callback restarts one
@@ -1927,19 +1936,11 @@ namespace Smev3Consumer.Addin
 		}
 
 		/// <summary>
-		/// Frees the per-thread signer objects recorded by AddSigner, then runs cleanup without
-		/// touching managed members.
+		/// Frees the per-thread signer objects recorded by AddSigner without touching other
+		/// managed members.
 		/// </summary>
 		~MessageProcessor()
 		{
-            foreach (var item in _threadSigners0)
-            {
-                ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(item.Key, 0);
-            }
-            foreach (var item in _threadSigners1)
-            {
-                ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(item.Key, 0);
-            }
             Dispose(disposing: false);
 		}
 

@@ -2055,6 +2055,10 @@ namespace Allabex.Smev3Consumer.Addin
 			if (disposed) return;
 			try
 			{
+				foreach (var sg in _threadSigners0) ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(sg.Key, 0);
+				foreach (var sg in _threadSigners1) ThreadedObject<WinCryptoSignerData, int>.FreeObjectIfNeed(sg.Key, 1);
+				foreach (var sg in _threadSigners2) ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(sg.Key, 2);
+
 				if (disposing)
 				{
 					OnCancel();
@@ -2072,10 +2076,6 @@ namespace Allabex.Smev3Consumer.Addin
 
 		~MessageProcessor()
 		{
-            foreach (var sg in _threadSigners0) ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(sg.Key, 0);
-            foreach (var sg in _threadSigners1) ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(sg.Key, 0);
-            foreach (var sg in _threadSigners2) ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(sg.Key, 0);
-
             Dispose(false);
         }
 
