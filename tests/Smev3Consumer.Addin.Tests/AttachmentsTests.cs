@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml;
 using Allabex.RemoteMessaging;
+using Allabex.Smev3Consumer.Addin.Adapters;
 using Ionic.Zip;
 using Xunit;
 
@@ -189,6 +190,14 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 				if (storage == "FileSystem") Assert.StartsWith(Path.Combine(dir, "IN", answer.Subject), new Uri(Link(channel, answer, "doc.txt.url")).LocalPath);
 			}
 			finally { Host.Close(channel); }
+		}
+
+		[Fact]
+		public void StoredFileReplacesALongerOneOfTheSameName()
+		{
+			string path = TempFile("entry.txt", Encoding.UTF8.GetBytes("a longer file stored before"));
+			FileAdapter.SaveFile(path, new MemoryStream(Encoding.UTF8.GetBytes("short")));
+			Assert.Equal("short", File.ReadAllText(path));
 		}
 
 		[Theory]

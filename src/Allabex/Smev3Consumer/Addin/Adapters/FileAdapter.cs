@@ -25,7 +25,7 @@ namespace Allabex.Smev3Consumer.Addin.Adapters
 			string directory = Path.GetDirectoryName(filePath);
 			if (!Directory.Exists(directory))
 				Directory.CreateDirectory(directory);
-			using (FileStream fs = File.OpenWrite(filePath))
+			using (FileStream fs = File.Create(filePath))
 				fileStream.CopyTo(fs);
 		}
 
@@ -50,6 +50,7 @@ namespace Allabex.Smev3Consumer.Addin.Adapters
 				{
 					if (items.Any(conn => conn.Created < DateTime.Now - TimeSpan.FromHours(1)))
 					{
+						items.ForEach(conn => { try { conn.Dispose(); } catch { } networkConnections.Remove(conn); });
 						connection = NetworkConnection.Open(path, credentials);
 						networkConnections.Add(connection);
 					}
