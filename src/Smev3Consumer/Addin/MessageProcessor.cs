@@ -284,7 +284,7 @@ namespace Smev3Consumer.Addin
                         string xmlName = null;
                         byte[] origBinData = null;
 
-                        if (fileName.StartsWith(@"\\"))
+                        if (pp_refF.Name.StartsWith(SmevMessageRefAttachementName) && fileName.StartsWith(@"\\"))
                         {
                             // из сетевого каталога
                             var login = msg.FindProperty("Share.Login");
@@ -301,7 +301,7 @@ namespace Smev3Consumer.Addin
                             // used for the signature entries below.
                             if (pp_refF.Name.Length > SmevMessageRefAttachementName.Length) xmlName = pp_refF.Name.Substring(SmevMessageRefAttachementName.Length + 1);
                         }
-                        else if (fileName.StartsWith("http"))
+                        else if (pp_refF.Name.StartsWith(SmevMessageRefAttachementName) && fileName.StartsWith("http"))
                         {
                             // из http каталога
                             var arrFn = fileName.Split('|');
@@ -1208,7 +1208,7 @@ namespace Smev3Consumer.Addin
 				SmevAck(true, responseId);
 				processed = true;
 			}
-            if (Channel.Settings.UnpReady && processed)
+            if (Channel.Settings.UnpReady && processed && outMessage != null)
             {
                 outMessage.RemoveProperty("senderIdentifier");
                 outMessage.SetStatus("COMPLETED");

@@ -195,7 +195,7 @@ namespace Smev3Consumer.Addin
             var xml = ReadText("FaultResponse.xml");
             xml = xml.Replace("{SOAP_VER}", soapNamespace);
             xml = xml.Replace("{FAULT_CODE}", code);
-            xml = xml.Replace("{FAULT_STRING}", description);
+            xml = xml.Replace("{FAULT_STRING}", System.Security.SecurityElement.Escape(description));
             return xml;
         }
 

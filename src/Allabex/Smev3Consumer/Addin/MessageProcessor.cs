@@ -296,7 +296,7 @@ namespace Allabex.Smev3Consumer.Addin
 								string refProp_Value = refProp.Value;
 								string givenFileName = null;
 
-                                if (refProp_Value.StartsWith(@"\\"))
+                                if (refProp.Name.StartsWith("{REF_ATTACHMENT}") && refProp_Value.StartsWith(@"\\"))
                                 {
                                     // ссылка в сетевую папку
                                     var shareLogin = msg.FindProperty("Share.Login");
@@ -312,7 +312,7 @@ namespace Allabex.Smev3Consumer.Addin
                                     if (zip != null) fileBytes = File.ReadAllBytes(refProp_Value);
                                     if (refProp.Name.Length > 16) givenFileName = refProp.Name.Substring(17);
                                 }
-                                else if (refProp_Value.StartsWith("http"))
+                                else if (refProp.Name.StartsWith("{REF_ATTACHMENT}") && refProp_Value.StartsWith("http"))
                                 {
                                     // ссылка в интернет
                                     var httpParams = refProp_Value.Split('|');

@@ -143,6 +143,6 @@ namespace Allabex.Smev3Consumer.Addin
 		/// </summary>
 		public Int32 MaxMessages { get { return Parser.ParseInt(PropertyValue(TAG_PREFIX + "SCAN.MAX_MESSAGES"), 0); } }
 		public String Wsdl { get { return Parser.ParseString(PropertyValue(TAG_PREFIX + "WSDL"), ""); } }
-		public Boolean SaveNamespace { get { return Parser.ParseBool(PropertyValue(TAG_PREFIX + "SAVE.NAMESPACE"), true); } }
+		public Boolean SaveNamespace { get { return Parser.ParseBool(PropertyValue(TAG_PREFIX + "SAVE.NAMESPACE"), false); } }
 	}
 }

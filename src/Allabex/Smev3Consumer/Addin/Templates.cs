@@ -166,7 +166,7 @@ namespace Allabex.Smev3Consumer.Addin
 
 			xml.Replace("{SOAP_VER}", _soapNamespace)
 				.Replace("{FAULT_CODE}", code)
-				.Replace("{FAULT_STRING}", description);
+				.Replace("{FAULT_STRING}", System.Security.SecurityElement.Escape(description));
 
 			return xml.ToString();
 		}

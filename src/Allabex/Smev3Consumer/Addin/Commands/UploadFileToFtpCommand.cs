@@ -86,10 +86,17 @@ namespace Allabex.Smev3Consumer.Addin.Commands
         public int? Execute(IChannelRuntime channel, int msgLink, ReliableToken reliable, params object[] args)
         {
             Message msg = this.Channel.GetMessage(msgLink, reliable);
-            msg.SetStatus("RECEIVING");
-            this.Channel.SaveMessage(msg, reliable);
-            Message result = this.ReceiveMessage(msg, reliable);
-            msg.Dispose();
+            Message result;
+            try
+            {
+                msg.SetStatus("RECEIVING");
+                this.Channel.SaveMessage(msg, reliable);
+                result = this.ReceiveMessage(msg, reliable);
+            }
+            finally
+            {
+                msg.Dispose();
+            }
             return result == null ? null : result.GetLinkAndDispose();
         }
 
