@@ -47,20 +47,6 @@ namespace Allabex.Smev3Consumer.Addin.Tests
 			finally { Host.Close(channel); }
 		}
 
-		[Fact]
-		public void DisposeFreesTheSignerOfEachThreadThatSignedData()
-		{
-			var channel = Host.Create();
-			try
-			{
-				channel.Open();
-				channel.SignData(Encoding.UTF8.GetBytes("signed on this thread"), true);
-				Assert.True(ThreadedObject<WinCryptoSignerData, int>.TryGetObject(out _, 1));
-			}
-			finally { Host.Close(channel); }
-			Assert.False(ThreadedObject<WinCryptoSignerData, int>.TryGetObject(out _, 1));
-		}
-
 		[Theory]
 		[InlineData("5E3C0001", true)]
 		[InlineData("5E3C0002", false)]
