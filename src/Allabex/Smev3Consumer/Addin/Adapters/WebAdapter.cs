@@ -50,14 +50,14 @@ namespace Allabex.Smev3Consumer.Addin.Adapters
 				using (HttpClient httpClient = this.OpenConnection())
 				{
 					if (requestHeaders != null)
-						((WebClient)httpClient).Headers.Add(requestHeaders);
+						httpClient.Headers.Add(requestHeaders);
 					if (contentType != null)
 						httpClient.ContentType = contentType;
 					httpClient.PreAuthenticate = true;
-					((WebClient)httpClient).Credentials = credentials;
-					string str = httpClient.UploadString(address, request);
-					responseHeaders = new NameValueCollection(((WebClient)httpClient).ResponseHeaders);
-					return str;
+					httpClient.Credentials = credentials;
+					string response = httpClient.UploadString(address, request);
+					responseHeaders = new NameValueCollection(httpClient.ResponseHeaders);
+					return response;
 				}
 			}
 			catch (WebException ex)
@@ -79,13 +79,13 @@ namespace Allabex.Smev3Consumer.Addin.Adapters
 				using (HttpClient httpClient = this.OpenConnection())
 				{
 					if (requestHeaders != null)
-						((WebClient)httpClient).Headers.Add(requestHeaders);
+						httpClient.Headers.Add(requestHeaders);
 					if (contentType != null)
 						httpClient.ContentType = contentType;
 					httpClient.PreAuthenticate = true;
-					((WebClient)httpClient).Credentials = credentials;
+					httpClient.Credentials = credentials;
 					string rawData = httpClient.DownloadString(address);
-					responseHeaders = new NameValueCollection(((WebClient)httpClient).ResponseHeaders);
+					responseHeaders = new NameValueCollection(httpClient.ResponseHeaders);
 					return rawData;
 				}
 			}
@@ -109,14 +109,14 @@ namespace Allabex.Smev3Consumer.Addin.Adapters
 				using (HttpClient httpClient = this.OpenConnection())
 				{
 					if (requestHeaders != null)
-						((WebClient)httpClient).Headers.Add(requestHeaders);
+						httpClient.Headers.Add(requestHeaders);
 					if (contentType != null)
 						httpClient.ContentType = contentType;
 					httpClient.PreAuthenticate = true;
-					((WebClient)httpClient).Credentials = credentials;
-					byte[] numArray = httpClient.UploadData(address, request);
-					responseHeaders = new NameValueCollection(((WebClient)httpClient).ResponseHeaders);
-					return numArray;
+					httpClient.Credentials = credentials;
+					byte[] response = httpClient.UploadData(address, request);
+					responseHeaders = new NameValueCollection(httpClient.ResponseHeaders);
+					return response;
 				}
 			}
 			catch (WebException ex)
@@ -138,14 +138,14 @@ namespace Allabex.Smev3Consumer.Addin.Adapters
 				using (HttpClient httpClient = this.OpenConnection())
 				{
 					if (requestHeaders != null)
-						((WebClient)httpClient).Headers.Add(requestHeaders);
+						httpClient.Headers.Add(requestHeaders);
 					if (contentType != null)
 						httpClient.ContentType = contentType;
 					httpClient.PreAuthenticate = true;
-					((WebClient)httpClient).Credentials = credentials;
-					byte[] numArray = httpClient.DownloadData(address);
-					responseHeaders = new NameValueCollection(((WebClient)httpClient).ResponseHeaders);
-					return numArray;
+					httpClient.Credentials = credentials;
+					byte[] response = httpClient.DownloadData(address);
+					responseHeaders = new NameValueCollection(httpClient.ResponseHeaders);
+					return response;
 				}
 			}
 			catch (WebException ex)
