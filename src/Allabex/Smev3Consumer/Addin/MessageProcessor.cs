@@ -112,9 +112,7 @@ namespace Allabex.Smev3Consumer.Addin
             webAdapter = new WebAdapter(channel);
 			if (channel.Settings.UseWebProxy)
 			{
-				ServiceInfo info = service.GetInfo();
-				WebProxySettings settings = info.WebProxySettings;
-				webAdapter.WebProxy = settings.CreateWebProxy();
+				webAdapter.WebProxy = service.GetInfo().WebProxySettings.CreateWebProxy();
 			}
 			webAdapter.Timeout = (Int32)channel.Settings.HttpTimeout.TotalSeconds;
 			webAdapter.Expect100Continue = channel.Settings.Expect100Continue;
@@ -1141,13 +1139,12 @@ namespace Allabex.Smev3Consumer.Addin
                 var numbers = Channel.Settings.CertNumber.Split(';');
                 if (!numbers.Contains(certificateProp)) throw new ChannelSettingsException($"Указанный сертификат {certificateProp} не найден в настройках канала", "SMEV3CONS.CERT_NUMBER");
 
-                string certNumber = certificateProp;
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.OpenExistingOnly);
-                var findBySerial = store.Certificates.Find(X509FindType.FindBySerialNumber, certNumber, false);
+                var findBySerial = store.Certificates.Find(X509FindType.FindBySerialNumber, certificateProp, false);
                 store.Close();
 
-                if (findBySerial.Count == 0) throw new InvalidOperationException($"Указанный сертификат {certNumber} найден в настройках, но в хранилище {StoreName.My}/{StoreLocation.LocalMachine} не найден.");
+                if (findBySerial.Count == 0) throw new InvalidOperationException($"Указанный сертификат {certificateProp} найден в настройках, но в хранилище {StoreName.My}/{StoreLocation.LocalMachine} не найден.");
                 return findBySerial[0];
             }
 

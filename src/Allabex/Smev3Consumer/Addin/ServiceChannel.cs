@@ -445,9 +445,7 @@ namespace Allabex.Smev3Consumer.Addin
 		{
 			if(this.Settings.UseWebProxy)
 			{
-				ServiceInfo info = this.MessageService.GetInfo();
-				WebProxySettings proxy = info.WebProxySettings;
-				adapter.WebProxy = proxy.CreateWebProxy();
+				adapter.WebProxy = this.MessageService.GetInfo().WebProxySettings.CreateWebProxy();
 			}
 			adapter.Url = new Uri(this.Info.RealAddress);
 			adapter.Timeout = this.Info.Timeout;

@@ -46,8 +46,7 @@ namespace Allabex.Smev3Consumer.Addin
 			{
 				LogError(error);
 
-				string message = error.Message;
-				FinishRequest(httpContext, new HttpStatusResult(HttpStatusCode.InternalServerError, message));
+				FinishRequest(httpContext, new HttpStatusResult(HttpStatusCode.InternalServerError, error.Message));
 			}
 		}
 	}

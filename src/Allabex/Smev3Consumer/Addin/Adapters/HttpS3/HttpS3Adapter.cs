@@ -55,9 +55,7 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
             {
                 if (this.channel.Settings.UseWebProxy)
                 {
-                    Allabex.RemoteMessaging.Services.ServiceInfo si = this.service.GetInfo();
-                    Allabex.RemoteMessaging.Services.WebProxySettings wps = si.WebProxySettings;
-                    return wps.CreateWebProxy();
+                    return this.service.GetInfo().WebProxySettings.CreateWebProxy();
                 }
                 return null;
             }
@@ -236,8 +234,7 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
         {
             try
             {
-                var response = Client.ListFiles();
-                return response;
+                return Client.ListFiles();
             }
             catch (AmazonS3Exception ex)
             {
@@ -253,8 +250,7 @@ namespace Allabex.Smev3Consumer.Addin.Adapters.HttpS3
         {
             try
             {
-                var response = Client.DeleteFiles(fileKeys);
-                return response;
+                return Client.DeleteFiles(fileKeys);
             }
             catch (AmazonS3Exception ex)
             {
