@@ -202,7 +202,7 @@ namespace Allabex.Smev3Consumer.Addin
 			string responseXml;
 			{
                 MessageProperty batonProp;
-				bool okReceive = false;
+				bool useHttpS3 = false;
 				try
 				{
 					// проверяем сообщение
@@ -210,7 +210,7 @@ namespace Allabex.Smev3Consumer.Addin
 
                     if (!msg.Contents.Any()) throw new MessageException($"Отсутствует контент сообщения {msg}.");
 
-                    if (!string.IsNullOrWhiteSpace(channel.Settings.HttpS3Url)) okReceive = true;
+                    if (!string.IsNullOrWhiteSpace(channel.Settings.HttpS3Url)) useHttpS3 = true;
 
                     // определим, есть ли MTOM-вложения
                     var isMtom = msg.Properties.Any(p => p.Name.Equals("{IS_MTOM}"));
@@ -255,18 +255,18 @@ namespace Allabex.Smev3Consumer.Addin
 							{
 								foreach (string pp in p.Value.Split('|'))
 								{
-									string[] arrPAT = pp.Split('\\');
-									if (arrPAT.Length > 2)
+									string[] placeFields = pp.Split('\\');
+									if (placeFields.Length > 2)
 									{
 										prop.Add(new PlaceAttachType(
-											arrPAT[0],
-											arrPAT[1],
-											arrPAT[2],
-											arrPAT.Length > 3 ? arrPAT[3] : null,
-											arrPAT.Length > 4 ? arrPAT[4] : null,
-											arrPAT.Length > 5 ? arrPAT[5] : null,
-											arrPAT.Length > 6 ? arrPAT[6] : null,
-											arrPAT.Length > 7 ? arrPAT[7] : null));
+											placeFields[0],
+											placeFields[1],
+											placeFields[2],
+											placeFields.Length > 3 ? placeFields[3] : null,
+											placeFields.Length > 4 ? placeFields[4] : null,
+											placeFields.Length > 5 ? placeFields[5] : null,
+											placeFields.Length > 6 ? placeFields[6] : null,
+											placeFields.Length > 7 ? placeFields[7] : null));
 									}
 								}
 							}
@@ -367,8 +367,8 @@ namespace Allabex.Smev3Consumer.Addin
                                     }
                                 }
                                 // обработка XML-файла
-                                var pPAThl = PlaceAttachType.GetListByXmlName(prop, givenFileName);
-                                if (pPAThl.Count > 0)
+                                var placesInXml = PlaceAttachType.GetListByXmlName(prop, givenFileName);
+                                if (placesInXml.Count > 0)
                                 {
                                     XmlDocument xDoc = new XmlDocument() { PreserveWhitespace = true, XmlResolver = null };
 
@@ -377,7 +377,7 @@ namespace Allabex.Smev3Consumer.Addin
                                     {
                                         xDoc.Load(readerU);
 
-                                        foreach (PlaceAttachType row in pPAThl)
+                                        foreach (PlaceAttachType row in placesInXml)
                                         {
                                             row.ReplaceHashNode(xDoc);
                                             row.ReplaceMimeNode(xDoc);
@@ -424,7 +424,7 @@ namespace Allabex.Smev3Consumer.Addin
 										var ahNew = new AttachmentHeader { FileName = givenFileName ?? Path.GetFileName(refProp_Value) };
 										ahNew.ContentId = ((currentContentIds != null) && (currentContentIds.Length > currentContentIdNum)) ? currentContentIds[currentContentIdNum++] : ahNew.FileName;
                                         
-										using (Stream fs = ((fileBytes == null) ? FileAdapter.ReadFile(refProp_Value) : (Stream)new MemoryStream(fileBytes)))
+										using (Stream fs = ((fileBytes == null) ? FileAdapter.ReadFile(refProp_Value) : new MemoryStream(fileBytes)))
 										using (var ms = new MemoryStream())
 										{
 											fs.CopyTo(ms);
@@ -436,7 +436,7 @@ namespace Allabex.Smev3Consumer.Addin
 
 										lock (uploadAttachmentHeaders) uploadAttachmentHeaders.Add(ahNew);
 									}
-                                    else if (okReceive)
+                                    else if (useHttpS3)
                                     {
                                         var uploadResult = uploadHttpS3Adapter.UploadFile(refProp_Value, givenFileName, fileBytes,
                                             ((currentContentIds != null) && (currentContentIds.Length > currentContentIdNum)) ? currentContentIds[currentContentIdNum++] : null);
@@ -783,13 +783,13 @@ namespace Allabex.Smev3Consumer.Addin
 			string responseXml;
 
             string responseXmlTemp = Encoding.UTF8.GetString(responseData);
-            MimeEntity minOutM;
+            MimeEntity responseEntity;
 
             using (var responseDataMem = new MemoryStream(responseData))
             {
                 try
                 {
-                    minOutM = MimeEntity.Load(ContentType.Parse(contentType), responseDataMem);
+                    responseEntity = MimeEntity.Load(ContentType.Parse(contentType), responseDataMem);
                 }
                 catch (Exception ex)
                 {
@@ -800,14 +800,14 @@ namespace Allabex.Smev3Consumer.Addin
                     throw;
                 }
             }
-            if (minOutM is Multipart outMp && outMp.Count == 0)
+            if (responseEntity is Multipart outMp && outMp.Count == 0)
             {
                 throw new InvalidOperationException("Пустое MTOM сообщение:" + Environment.NewLine + responseXmlTemp);
             }
 
             try
             {
-                if (minOutM is Multipart outMp2)
+                if (responseEntity is Multipart outMp2)
                 {
                     MimePart rootOut = (MimePart)(outMp2).First();
                     using (StreamReader sr = new StreamReader(rootOut.Content.Open(), Encoding.UTF8))
@@ -1484,12 +1484,12 @@ namespace Allabex.Smev3Consumer.Addin
 
 
             // проверяем тип ответа, обрабатываем MTOM
-            MimeEntity inOutM;
-            using (var ows = new MemoryStream(responseData))
+            MimeEntity responseEntity;
+            using (var responseDataMem = new MemoryStream(responseData))
             {
                 try
                 {
-                    inOutM = MimeEntity.Load(ContentType.Parse(responseHeaders["Content-Type"]), ows);
+                    responseEntity = MimeEntity.Load(ContentType.Parse(responseHeaders["Content-Type"]), responseDataMem);
                 }
                 catch (Exception ex)
                 {
@@ -1500,7 +1500,7 @@ namespace Allabex.Smev3Consumer.Addin
                     throw;
                 }
             }
-            if (inOutM is Multipart inMp && inMp.Count == 0)
+            if (responseEntity is Multipart inMp && inMp.Count == 0)
             {
                 throw new InvalidOperationException("Пустое MTOM сообщение:" + Environment.NewLine + responseText);
             }
@@ -1516,7 +1516,7 @@ namespace Allabex.Smev3Consumer.Addin
                 try
                 {
                     // получаем корневой контент
-                    if (inOutM is Multipart inMp2)
+                    if (responseEntity is Multipart inMp2)
                     {
                         rootIn = (MimePart)(inMp2).First();
                         using (StreamReader sr = new StreamReader(rootIn.Content.Open(), System.Text.Encoding.UTF8))
@@ -1527,7 +1527,7 @@ namespace Allabex.Smev3Consumer.Addin
                         mcResponse.Name = "response.xml";
                         mcResponse.Type = rootIn.Headers[MimeKit.HeaderId.ContentType];
                         mcResponse.Length = responseText.Length;
-                        mcResponse.Comment = string.Format("Файл MTOM из {0}\\{1}", inOutM.ContentType.Boundary, rootIn.ContentId);
+                        mcResponse.Comment = string.Format("Файл MTOM из {0}\\{1}", responseEntity.ContentType.Boundary, rootIn.ContentId);
                     }
                     else
                     {
@@ -1571,7 +1571,7 @@ namespace Allabex.Smev3Consumer.Addin
             }
             if (Channel.IsTrace) LogTrace(String.Format("Количество вложений в MTOM {0}", msoap?.Attachments.Count ?? 0));
 
-            if (msoap != null && inOutM is Multipart inMp3)
+            if (msoap != null && responseEntity is Multipart inMp3)
             {
                 for (int n = 1; n < inMp3.Count; n++)
                 {
@@ -1596,7 +1596,7 @@ namespace Allabex.Smev3Consumer.Addin
                         }
                         LogTraceSpecial(respMsg.GUID, "Начало сохранения контента в СМЭВ");
                         SaveContent(respMsg.LINK, respMsg.Subject, data, data.Length,
-                            ((Multipart)inOutM).ContentType.Boundary, fileName, true);
+                            responseEntity.ContentType.Boundary, fileName, true);
                         LogTraceSpecial(respMsg.GUID, "Конец сохранения контента в СМЭВ");
                     }
                     catch (Exception ex)
@@ -2021,7 +2021,7 @@ namespace Allabex.Smev3Consumer.Addin
 
 		private void LogTraceSpecial(string guid, string txt)
 		{
-			if (Channel.IsTrace && ((ChannelRuntimeBase)Channel).ChannelSettings.LogTimeMessage)
+			if (Channel.IsTrace && Channel.ChannelSettings.LogTimeMessage)
 				LogTrace(String.Format("[LOG TIME MESSAGE GUID:({0})] Время [{1}]. {2}", guid, DateTime.Now, txt));
 		}
 
