@@ -922,7 +922,6 @@ namespace Allabex.Smev3Consumer.Addin
 			return certificateProp ?? certNumber.Split(';')[0];
 		}
 
-		//parsing validating and signing
 		private bool TryLoadSoapEnvelope(string xml, out SoapEnvelope soap)
 		{
 			soap = null;
@@ -1164,8 +1163,6 @@ namespace Allabex.Smev3Consumer.Addin
             throw new InvalidOperationException(String.Format("Ни один из указанных сертификатов {0} в настройках канала в хранилище {1}/{2} не найден.", Channel.Settings.CertNumber, StoreName.My, StoreLocation.LocalMachine));
         }
 
-		//conversation part 1
-
 		private bool GenerateGetResponseRequest(Message msg, string[] selector)
 		{
 			DateTime dt = DateTime.UtcNow;
@@ -1344,8 +1341,6 @@ namespace Allabex.Smev3Consumer.Addin
             }
             return true;
         }
-
-		//filtered queries
 
         /// <summary>
         /// Получает сообщения, отправленные шлюзу.
@@ -1895,8 +1890,6 @@ namespace Allabex.Smev3Consumer.Addin
 		}
         #endregion
 
-		//additional
-
 		public static string CalcMd5Hash(Stream stream)
 		{
 			var hash = new StringBuilder();
@@ -1997,8 +1990,6 @@ namespace Allabex.Smev3Consumer.Addin
 			requestHeaders.Add("Content-Type", string.Format(@"multipart/related; type=""application/xop+xml""; start=""<root.message@cxf.apache.org>""; start-info=""text/xml""; boundary=""{0}""", boundary));
 			requestHeaders.Add("MIME-Version", "1.0");
 		}
-
-        // post constructor methods
 
         /// <summary>
         /// Включает подпись канала при старте RMS или при инициализации класса (в конструкторе).
