@@ -1135,15 +1135,13 @@ namespace Allabex.Smev3Consumer.Addin
         {
             if (certificateProp != null)
             {
-                var numbers = Channel.Settings.CertNumber.Split(';');
-                if (!numbers.Contains(certificateProp)) throw new ChannelSettingsException($"Указанный сертификат {certificateProp} не найден в настройках канала", "SMEV3CONS.CERT_NUMBER");
-
+                string certNumber = GetCertNumber(certificateProp);
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.OpenExistingOnly);
-                var findBySerial = store.Certificates.Find(X509FindType.FindBySerialNumber, certificateProp, false);
+                var findBySerial = store.Certificates.Find(X509FindType.FindBySerialNumber, certNumber, false);
                 store.Close();
 
-                if (findBySerial.Count == 0) throw new InvalidOperationException($"Указанный сертификат {certificateProp} найден в настройках, но в хранилище {StoreName.My}/{StoreLocation.LocalMachine} не найден.");
+                if (findBySerial.Count == 0) throw new InvalidOperationException($"Указанный сертификат {certNumber} найден в настройках, но в хранилище {StoreName.My}/{StoreLocation.LocalMachine} не найден.");
                 return findBySerial[0];
             }
 
